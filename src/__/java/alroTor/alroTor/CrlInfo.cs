@@ -1,0 +1,8 @@
+namespace alroTor.selrolio {
+    class CrlInfo {
+
+        public CrlInfo() {
+        }
+
+    }
+}

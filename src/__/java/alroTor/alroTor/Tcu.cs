@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+
+namespace selrolio.selrolio {
+    class tcu {
+		private static Dictionary<string, string> extKeyUsageMap;
+		private static string licRegex;
+
+        private tcu() {
+        }
+
+		static tcu() {
+			extKeyUsageMap = new Dictionary<string, string>();
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.1", "serverAuth");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.2", "clientAuth");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.3", "codeSigning");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.4", "emailProtection");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.5", "ipsecEndSystem");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.6", "ipsecTunnel");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.7", "ipsecUser");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.8", "timeStamping");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.9", "OCSPSigning");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.10", "dvcs");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.11", "sbgpCertAAServerAuth");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.12", "scvpResponder");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.13", "eapOverPPP");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.14", "eapOverLAN");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.15", "scvpServer");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.16", "scvpClient");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.17", "ipsecIKE");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.18", "capwapAC");
+			extKeyUsageMap.Add("1.3.6.1.5.5.7.3.19", "capwapWTP");
+			extKeyUsageMap.Add("1.3.6.1.4.1.311.20.2.2", "smartcardlogon");
+		}
+
+        public static List<string> convKeyUsageNum2Arr(int keyUsages) {
+            List<string> list = new List<string>();
+            if (keyUsages == 0) {
+                return list;
+            }
+			if ((keyUsages & TCA.digitalSignature) != 0)
+			{
+				list.Add("digitalSignature");
+			}
+			if ((keyUsages & TCA.nonRepudiation) != 0)
+			{
+				list.Add("nonRepudiation");
+			}
+			if ((keyUsages & TCA.keyEncipherment) != 0)
+			{
+				list.Add("keyEncipherment");
+			}
+			if ((keyUsages & TCA.dataEncipherment) != 0)
+			{
+				list.Add("dataEncipherment");
+			}
+			if ((keyUsages & TCA.keyAgreement) != 0)
+			{
+				list.Add("keyAgreement");
+			}
+			if ((keyUsages & TCA.keyCertSign) != 0)
+			{
+				list.Add("keyCertSign");
+			}
+			if ((keyUsages & TCA.cRLSign) != 0)
+			{
+				list.Add("cRLSign");
+			}
+			if ((keyUsages & TCA.encipherOnly) != 0)
+			{
+				list.Add("encipherOnly");
+			}
+			if ((keyUsages & TCA.decipherOnly) != 0)
+			{
+				list.Add("decipherOnly");
+			}
+			if ((keyUsages & TCA.contentCommitment) != 0)
+			{
+				list.Add("contentCommitment");
+			}
+			return list;
+        }
+
+        public static string convSignAlg2Str(int signAlgId) {
+			switch(signAlgId)
+			{
+				case 81:
+					return "SM3WithSM2";
+				case 98:
+					return "SHA1WithRSA";
+				default:
+					return "unknownSignAlg";
+			}
+        }
+
+        public static string convPubKeyAlg2Str(int pubKeyAlgId) {
+			switch(pubKeyAlgId)
+			{
+				case 1:
+				case 2:
+				case 3:
+				case 16:
+					return "RSA";
+				case 17:
+					return "SM2";
+				default:
+					return "UnknownAlg";
+			}
+        }
+
+        public static int convPubKeyAlg2Size(int pubKeyAlgId) {
+			switch(pubKeyAlgId)
+			{
+				case 1:
+					return 1024;
+				case 2:
+					return 2048;
+				case 3:
+					return 4096;
+				case 17:
+					return 256;
+				default:
+					return -1;
+			}
+        }
+
+        public static List<string> convExtKeyUsageOID2Name(List<string> extKeyUsage) {
+            List<string> list = new List<string>();
+			for (int i = 0; i < extKeyUsage.Count; i++) {
+				string value = null;
+				extKeyUsageMap.TryGetValue(extKeyUsage[i], out value);
+				list.Add(value);
+			}
+			return list;
+        }
+
+        public static int convKeySize2CSP(TcaAlg alg) {
+			switch(alg)
+			{
+				case TcaAlg.RSA1024:
+					return 0x4000000;
+				case TcaAlg.RSA2048:
+					return 0x8000000;
+				case TcaAlg.SM2:
+					return 0x1000000;
+				default:
+					return -1;
+			}
+        }
+
+		public static int tcaAlg2SDKAlg(TcaAlg alg)
+		{
+			switch(alg)
+			{
+				case TcaAlg.SM4:
+					return 65;
+				case TcaAlg.DES:
+					return 67;
+				case TcaAlg.DES3:
+					return 68;
+				case TcaAlg.AES:
+					return 69;
+				case TcaAlg.RC4:
+					return 70;
+				case TcaAlg.SM2:
+					return 17;
+				case TcaAlg.RSA1024:
+					return 1;
+				case TcaAlg.RSA2048:
+					return 2;
+				case TcaAlg.SHA256:
+					return 50;
+				case TcaAlg.SHA1:
+					return 49;
+				case TcaAlg.SM3:
+					return 33;
+				case TcaAlg.MD5:
+					return 51;
+				case TcaAlg.SM1:
+				default:
+					return 0;
+			}
+		}
+
+        public static List<string> jsonArr2List(JToken jsonArr) {
+            List<string> list = new List<string>();
+            JToken item = jsonArr.First;
+            while (item != null) {
+                list.Add(item.ToString());
+                item = item.Next;
+            }
+            return list;
+        }
+
+
+		public static bool verifyLic(string lic)
+		{
+			Pkcs7 p7 = new Pkcs7(lic);
+			Pkcs7 pkcs = p7.verify();
+			if (pkcs != null)
+			{
+				JObject jo = JObject.Parse(p7.contentMessage());
+				bool bCshrap = jo["csharp"].Value<bool>();
+				if (!bCshrap)
+				{
+					return false;
+				}
+				tcu.licRegex = jo["Issuer"].ToString();
+				return true;
+			}
+			else
+			{
+				return false;
+			}
+		}
+
+		public static bool dnInLic(CertInfo certInfo)
+		{
+			if (certInfo.getSerialNumber().ToUpper() == "5F259CDACC82BB7EF305B3007B8B8EC9BDF9B5F2")
+			{
+				return true;
+			}
+			else if (tcu.licRegex == null || tcu.licRegex == "")
+			{
+				return false;
+			}
+			else
+			{
+				Regex regex = new Regex(tcu.licRegex);
+				System.Text.RegularExpressions.Match match = regex.Match(certInfo.getIssuer());
+				return match.Success;
+			}
+		}
+		
+	}
+}

@@ -1,0 +1,11 @@
+namespace alroTor.selrolio
+{
+    enum RevokeMode
+    {
+        OnlyCaCert,
+        Crl,
+        Crlex,
+        Ocsp,
+        Nocheck
+    }
+}
