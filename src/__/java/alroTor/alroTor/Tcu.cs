@@ -198,7 +198,7 @@ namespace selrolio.selrolio {
 		public static bool verifyLic(string lic)
 		{
 			Pkcs7 p7 = new Pkcs7(lic);
-			Pkcs7 pkcs = p7.verify();
+			Certificate pkcs = p7.verify();
 			if (pkcs != null)
 			{
 				JObject jo = JObject.Parse(p7.contentMessage());

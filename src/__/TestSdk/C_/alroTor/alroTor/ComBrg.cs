@@ -53,6 +53,7 @@ namespace selrolio.selrolio {
             writeBoolean(jw, "isEnc", isEnc);
             writeStr(jw, "b64Key", key);
             writeStr(jw, "b64IV", iv);
+            writeInt(jw, "symmAlg", algId);
 
             writeInt(jw, "inType", inType);
             writeStr(jw, "inParam", inParam);

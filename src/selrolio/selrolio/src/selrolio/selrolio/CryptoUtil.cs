@@ -28,9 +28,9 @@ namespace selrolio.selrolio
         public static byte[] symmEnc(byte[] key, byte[] iv, TcaAlg alg, byte[] srcData)
         {
             string keyB64 = Convert.ToBase64String(key);
-            string ivB64 = Convert.ToBase64String(key);
+            string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
-            int inType = 65538;
+            int inType = ComBrg.IO_MSG | ComBrg.IO_B64;
             string srcDataB64 = Convert.ToBase64String(srcData);
             int outType = 131073;
             string defaultKeyStr = "noset";
@@ -53,7 +53,7 @@ namespace selrolio.selrolio
             string dstPath)
         {
             string keyB64 = Convert.ToBase64String(key);
-            string ivB64 = Convert.ToBase64String(key);
+            string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
             int inType = 65538;
             string srcDataB64 = srcPath;
@@ -78,7 +78,7 @@ namespace selrolio.selrolio
             string dstPath)
         {
             string keyB64 = Convert.ToBase64String(key);
-            string ivB64 = Convert.ToBase64String(key);
+            string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
             int inType = 131074;
             string srcDataB64 = srcPath;
@@ -102,7 +102,7 @@ namespace selrolio.selrolio
             string dstPath)
         {
             string keyB64 = Convert.ToBase64String(key);
-            string ivB64 = Convert.ToBase64String(key);
+            string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
             int inType = 65538;
             string srcDataB64 = srcPath;
