@@ -207,7 +207,6 @@ namespace TopCertKitLib {
             switch (symmAlg) {
                 case 68: return CmsEnvelopedGenerator.DesEde3Cbc;
                 case 69: return CmsEnvelopedGenerator.Aes128Cbc;
-                case 65: return GMObjectIdentifiers.sms4_cbc.Id;
                 default: throw new Exception("no CMS cipher for symmetric algorithm " + symmAlg);
             }
         }
@@ -291,7 +290,7 @@ namespace TopCertKitLib {
                 foreach (string f in Directory.GetFiles(dir, "*.cer").OrderBy(f => f)) {
                     list.Add(new Entry { certStore = certStore, cert = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(f)) });
                 }
-                foreach (string f in Directory.GetFiles(dir, "*.pfx", SearchOption.AllDirectories).OrderBy(f => f)) {
+                foreach (string f in Directory.GetDirectories(dir).SelectMany(ks => Directory.GetFiles(ks, "*.pfx")).OrderBy(f => f)) {
                     Pkcs12Store p12 = new Pkcs12StoreBuilder().Build();
                     using (Stream s = File.OpenRead(f)) {
                         p12.Load(s, new char[0]);
