@@ -151,7 +151,7 @@ namespace TopCertKitLib {
         private static string sign(JObject req) {
             Entry e = withKey(req);
             byte[] data = input(req, "inType", "inParam");
-            string alg = hashName(req) + "WITH" + keyAlg(e.key);
+            string alg = sigAlg(req, e.key);
             if (!(bool)req["bSignP7"]) {
                 ISigner signer = SignerUtilities.GetSigner(alg);
                 signer.Init(true, e.key);
@@ -172,7 +172,7 @@ namespace TopCertKitLib {
             if (!(bool)req["isPkcs7"]) {
                 AsymmetricKeyParameter pub = readCert((string)req["b64Cert"]).GetPublicKey();
                 byte[] data = input(req, "plainInType", "plainInParam");
-                ISigner signer = SignerUtilities.GetSigner(hashName(req) + "WITH" + keyAlg(pub));
+                ISigner signer = SignerUtilities.GetSigner(sigAlg(req, pub));
                 signer.Init(false, pub);
                 signer.BlockUpdate(data, 0, data.Length);
                 return result(signer.VerifySignature(sig));
@@ -211,16 +211,12 @@ namespace TopCertKitLib {
             }
         }
 
-        private static string hashName(JObject req) {
-            switch ((int)req["hash"]) {
-                case 49: return "SHA1";
-                case 33: return "SM3";
-                default: throw new Exception("unknown hash algorithm " + req["hash"]);
+        private static string sigAlg(JObject req, AsymmetricKeyParameter key) {
+            int hash = (int)req["hash"];
+            if (hash != 49 && hash != 33) {
+                throw new Exception("unknown hash algorithm " + hash);
             }
-        }
-
-        private static string keyAlg(AsymmetricKeyParameter key) {
-            return key is RsaKeyParameters ? "RSA" : "SM2";
+            return (hash == 49 ? "SHA1" : "SM3") + "WITH" + (key is RsaKeyParameters ? "RSA" : "SM2");
         }
 
         private static int pubKeyAlg(AsymmetricKeyParameter key) {
