@@ -164,7 +164,7 @@ namespace selrolio.selrolio
         /// <returns>返回该证书密钥用途为数字签名的证书字节集。</returns>
         public CertSet forSign(String s)
         {
-            return byKeyUsage(128);
+            return byKeyUsage(TCA.digitalSignature);
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace selrolio.selrolio
         /// <returns>返回该证书密钥用途为密钥加密的证书字节集。</returns>
         public CertSet forEncrypt(String s)
         {
-            return byKeyUsage(32);
+            return byKeyUsage(TCA.keyEncipherment);
         }
 
         private int convKeyUsageArr2Num(List<string> strArr)

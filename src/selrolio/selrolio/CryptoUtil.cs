@@ -32,7 +32,7 @@ namespace selrolio.selrolio
             int kalg = tcu.tcaAlg2SDKAlg(alg);
             int inType = ComBrg.IO_MSG | ComBrg.IO_B64;
             string srcDataB64 = Convert.ToBase64String(srcData);
-            int outType = 131073;
+            int outType = ComBrg.IO_MSG | ComBrg.IO_B64;
             string defaultKeyStr = "noset";
 
             JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, true));
@@ -55,9 +55,9 @@ namespace selrolio.selrolio
             string keyB64 = Convert.ToBase64String(key);
             string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
-            int inType = 65538;
+            int inType = ComBrg.IO_FILE | ComBrg.IO_BIN;
             string srcDataB64 = srcPath;
-            int outType = 65538;
+            int outType = ComBrg.IO_FILE | ComBrg.IO_BIN;
             string defaultKeyStr = dstPath;
             JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, true));
 
@@ -80,9 +80,9 @@ namespace selrolio.selrolio
             string keyB64 = Convert.ToBase64String(key);
             string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
-            int inType = 131074;
+            int inType = ComBrg.IO_FILE | ComBrg.IO_B64;
             string srcDataB64 = srcPath;
-            int outType = 65538;
+            int outType = ComBrg.IO_FILE | ComBrg.IO_BIN;
             string defaultKeyStr = dstPath;
             JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, false));
 
@@ -104,9 +104,9 @@ namespace selrolio.selrolio
             string keyB64 = Convert.ToBase64String(key);
             string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
-            int inType = 65538;
+            int inType = ComBrg.IO_FILE | ComBrg.IO_BIN;
             string srcDataB64 = srcPath;
-            int outType = 65538;
+            int outType = ComBrg.IO_FILE | ComBrg.IO_BIN;
             string defaultKeyStr = dstPath;
             JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, false));
 
