@@ -33,9 +33,9 @@ namespace selrolio.selrolio
             int inType = ComBrg.IO_MSG | ComBrg.IO_B64;
             string srcDataB64 = Convert.ToBase64String(srcData);
             int outType = ComBrg.IO_MSG | ComBrg.IO_B64;
-            string defaultKeyStr = "noset";
+            string outParam = "noset";
 
-            JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, true));
+            JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, outParam, true));
 
             return Convert.FromBase64String(parsedJson["result"].ToString());
         }
@@ -56,10 +56,8 @@ namespace selrolio.selrolio
             string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
             int inType = ComBrg.IO_FILE | ComBrg.IO_BIN;
-            string srcDataB64 = srcPath;
             int outType = ComBrg.IO_FILE | ComBrg.IO_BIN;
-            string defaultKeyStr = dstPath;
-            JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, true));
+            ComBrg.symm(keyB64, ivB64, kalg, inType, srcPath, outType, dstPath, true);
 
             return true;
         }
@@ -81,10 +79,8 @@ namespace selrolio.selrolio
             string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
             int inType = ComBrg.IO_FILE | ComBrg.IO_B64;
-            string srcDataB64 = srcPath;
             int outType = ComBrg.IO_FILE | ComBrg.IO_BIN;
-            string defaultKeyStr = dstPath;
-            JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, false));
+            ComBrg.symm(keyB64, ivB64, kalg, inType, srcPath, outType, dstPath, false);
 
                 return true;
         }
@@ -105,10 +101,8 @@ namespace selrolio.selrolio
             string ivB64 = Convert.ToBase64String(iv);
             int kalg = tcu.tcaAlg2SDKAlg(alg);
             int inType = ComBrg.IO_FILE | ComBrg.IO_BIN;
-            string srcDataB64 = srcPath;
             int outType = ComBrg.IO_FILE | ComBrg.IO_BIN;
-            string defaultKeyStr = dstPath;
-            JObject parsedJson = JObject.Parse(ComBrg.symm(keyB64, ivB64, kalg, inType, srcDataB64, outType, defaultKeyStr, false));
+            ComBrg.symm(keyB64, ivB64, kalg, inType, srcPath, outType, dstPath, false);
 
             return true;
 
