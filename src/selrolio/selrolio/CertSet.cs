@@ -13,7 +13,7 @@ namespace selrolio.selrolio
         /// <param name="certlist">证书集</param>
         public CertSet(List<Certificate> certlist)
         {
-            innerList = new List<Certificate>(certlist.ToArray());
+            innerList = new List<Certificate>(certlist);
         }
 
         public CertSet()
@@ -108,8 +108,7 @@ namespace selrolio.selrolio
             List<Certificate> newInnerList = new List<Certificate>();
             foreach (Certificate certificate in innerList)
             {
-                DateTime dt = certificate.notAfter();
-                if (DateTime.Compare(certificate.notBefore(), date) <= 0 && DateTime.Compare(date, dt) <= 0)
+                if (DateTime.Compare(certificate.notBefore(), date) <= 0 && DateTime.Compare(date, certificate.notAfter()) <= 0)
                 {
                     newInnerList.Add(certificate);
                 }

@@ -17,8 +17,7 @@ namespace selrolio.selrolio
 
         public Csr(byte[] binCsr)
         {
-            string s = Convert.ToBase64String(binCsr);
-            _b64Csr = s;
+            _b64Csr = Convert.ToBase64String(binCsr);
             _subject = "";
         }
 
