@@ -12,10 +12,10 @@ namespace alroTor.selrolio {
             }
         }
 
-        private string daltaUrl;
-        public string DaltaUrl {
+        private string deltaUrl;
+        public string DeltaUrl {
             get {
-                return daltaUrl;
+                return deltaUrl;
             }
         }
 

@@ -212,10 +212,10 @@ namespace selrolio.selrolio
 
             TcaAlg tcaAlg = (name == "RSA" ? TcaAlg.DES3 : TcaAlg.SM4);
 
-            List<string> enccCertB64 = new List<string>();
-            enccCertB64.Add(certInfo.getB64Cert());
+            List<string> encCertB64 = new List<string>();
+            encCertB64.Add(certInfo.getB64Cert());
 
-            JObject parsedJson = JObject.Parse(ComBrg.enc(enccCertB64, tcu.tcaAlg2SDKAlg(tcaAlg), true, ComBrg.IO_MSG | ComBrg.IO_B64, plainDataB64, ComBrg.IO_MSG | ComBrg.IO_B64, "noSet"));
+            JObject parsedJson = JObject.Parse(ComBrg.enc(encCertB64, tcu.tcaAlg2SDKAlg(tcaAlg), true, ComBrg.IO_MSG | ComBrg.IO_B64, plainDataB64, ComBrg.IO_MSG | ComBrg.IO_B64, "noSet"));
 
             return Convert.FromBase64String(parsedJson["result"].ToString());
         }
@@ -227,10 +227,10 @@ namespace selrolio.selrolio
             
             TcaAlg tcaAlg = (name == "RSA" ? TcaAlg.DES3 : TcaAlg.SM4);
 
-            List<string> enccCertB64 = new List<string>();
-            enccCertB64.Add(certInfo.getB64Cert());
+            List<string> encCertB64 = new List<string>();
+            encCertB64.Add(certInfo.getB64Cert());
 
-            JObject parsedJson = JObject.Parse(ComBrg.enc(enccCertB64, tcu.tcaAlg2SDKAlg(tcaAlg), false, ComBrg.IO_MSG | ComBrg.IO_B64, plainDataB64, ComBrg.IO_MSG | ComBrg.IO_B64, "noSet"));
+            JObject parsedJson = JObject.Parse(ComBrg.enc(encCertB64, tcu.tcaAlg2SDKAlg(tcaAlg), false, ComBrg.IO_MSG | ComBrg.IO_B64, plainDataB64, ComBrg.IO_MSG | ComBrg.IO_B64, "noSet"));
             
             return Convert.FromBase64String(parsedJson["result"].ToString());
         }
